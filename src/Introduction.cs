@@ -1,0 +1,9 @@
+using System;
+
+namespace jsViewdemo
+{
+    class Introduction
+    {
+        public String name { get; set; }
+    }
+}
