@@ -2,8 +2,6 @@ using System;
 using System.Web;
 using System.Configuration;
 using System.IO;
-using JsReportWebApi.JsHelper;
-using JsReportWebApi.ReportHelper;
 
 namespace jsViewdemo
 {

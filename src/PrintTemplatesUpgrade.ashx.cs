@@ -12,8 +12,6 @@ using System.Text;
 using System.Data;
 using GrapeCity.ActiveReports.PageReportModel;
 using GrapeCity.ActiveReports;
-using GrapeCity.ActiveReports.Export.Excel.Section;
-using GrapeCity.ActiveReports.Export.Excel;
 using Newtonsoft.Json.Linq;
 
 namespace jsViewdemo
@@ -284,19 +282,19 @@ namespace jsViewdemo
                         list.Add(new Tabulation { Id = "exportCompany", Name = "出口公司抬头信息" });
                     //业务员信息
                     if (sbReportOldDataSetNames.ToString().Contains("saleMan"))
-                        list.Add(new Tabulation { Id = "exportCompany", Name = "业务员信息" });
+                        list.Add(new Tabulation { Id = "saleMan", Name = "业务员信息" });
                     //单据客户信息
                     if (sbReportOldDataSetNames.ToString().Contains("customer"))
-                        list.Add(new Tabulation { Id = "exportCompany", Name = "单据客户信息" });
+                        list.Add(new Tabulation { Id = "customer", Name = "单据客户信息" });
                     //单据联系人信息
                     if (sbReportOldDataSetNames.ToString().Contains("custContact"))
-                        list.Add(new Tabulation { Id = "exportCompany", Name = "单据联系人信息" });
+                        list.Add(new Tabulation { Id = "custContact", Name = "单据联系人信息" });
                     //末级拥有人
                     if (sbReportOldDataSetNames.ToString().Contains("ownerInformation"))
-                        list.Add(new Tabulation { Id = "exportCompany", Name = "拥有人信息" });
+                        list.Add(new Tabulation { Id = "ownerInformation", Name = "拥有人信息" });
                     //最终客户
                     if (sbReportOldDataSetNames.ToString().Contains("finalCustomer"))
-                        list.Add(new Tabulation { Id = "exportCompany", Name = "最终客户" });
+                        list.Add(new Tabulation { Id = "finalCustomer", Name = "最终客户" });
                     if (!(Mould.Contains("SC001")))
                     {
                         //收货人信息

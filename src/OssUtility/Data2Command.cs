@@ -91,11 +91,9 @@ namespace jsViewdemo.OssUtility
                 ossConfig.BucketName = bucketName;
                 Aliyun.OSS.ObjectMetadata objectMetaData = new Aliyun.OSS.ObjectMetadata();
                 objectMetaData.ContentType = contentType;
-                // The metadata is not passed to PutObject, so the content type and disposition
-                // here are not applied.
                 objectMetaData.ContentDisposition = "Test File";
                 Aliyun.OSS.OssClient client = new Aliyun.OSS.OssClient(ossConfig.Endpoint, ossConfig.AccessId, ossConfig.AccessKey);
-                Aliyun.OSS.PutObjectResult result = client.PutObject(ossConfig.BucketName, fullName, fs);
+                Aliyun.OSS.PutObjectResult result = client.PutObject(ossConfig.BucketName, fullName, fs, objectMetaData);
 
                 return result.ToString();
             }
@@ -106,7 +104,7 @@ namespace jsViewdemo.OssUtility
         }
 
         /// <summary>
-        /// contDesp and contentType are placed on metadata that PutObject never receives; status is
+        /// contDesp and contentType are stored with the object as its metadata; status is
         /// "S" or "E".
         /// </summary>
         public string PutObject(string bucketName, string fullName, string contDesp, Stream fs, string contentType, out string status)
@@ -119,7 +117,7 @@ namespace jsViewdemo.OssUtility
                 objectMetaData.ContentType = contentType;
                 objectMetaData.ContentDisposition = contDesp;
                 Aliyun.OSS.OssClient client = new Aliyun.OSS.OssClient(ossConfig.Endpoint, ossConfig.AccessId, ossConfig.AccessKey);
-                Aliyun.OSS.PutObjectResult result = client.PutObject(ossConfig.BucketName, fullName, fs);
+                Aliyun.OSS.PutObjectResult result = client.PutObject(ossConfig.BucketName, fullName, fs, objectMetaData);
                 status = "S";
                 return result.ToString();
             }
@@ -142,7 +140,7 @@ namespace jsViewdemo.OssUtility
                 Aliyun.OSS.OssClient client = new Aliyun.OSS.OssClient(ossConfig.Endpoint, ossConfig.AccessId, ossConfig.AccessKey);
                 // Uploads from a local path; a missing file lands in the catch and is returned as
                 // its message with status "E".
-                Aliyun.OSS.PutObjectResult result = client.PutObject(ossConfig.BucketName, fullName, filePath);
+                Aliyun.OSS.PutObjectResult result = client.PutObject(ossConfig.BucketName, fullName, filePath, objectMetaData);
                 status = "S";
                 return result.ToString();
             }

@@ -54,11 +54,9 @@ namespace jsViewdemo.OssUtility
                 ossConfig.BucketName = bucketName;
                 Aliyun.OSS.ObjectMetadata objectMetaData = new Aliyun.OSS.ObjectMetadata();
                 objectMetaData.ContentType = contentType;
-                // This metadata object is built but never passed to PutObject, so the content type
-                // and disposition set here do not reach the stored object.
                 objectMetaData.ContentDisposition = "Test File";
                 Aliyun.OSS.OssClient client = new Aliyun.OSS.OssClient(ossConfig.Endpoint, ossConfig.AccessId, ossConfig.AccessKey);
-                Aliyun.OSS.PutObjectResult result = client.PutObject(ossConfig.BucketName, fullName, fs);
+                Aliyun.OSS.PutObjectResult result = client.PutObject(ossConfig.BucketName, fullName, fs, objectMetaData);
                 return result.ToString();
             }
             catch (Exception e)
@@ -81,7 +79,7 @@ namespace jsViewdemo.OssUtility
                 objectMetaData.ContentType = contentType;
                 objectMetaData.ContentDisposition = "Test File";
                 Aliyun.OSS.OssClient client = new Aliyun.OSS.OssClient(ossConfig.Endpoint, ossConfig.AccessId, ossConfig.AccessKey);
-                Aliyun.OSS.PutObjectResult result = client.PutObject(ossConfig.BucketName, fullName, fs);
+                Aliyun.OSS.PutObjectResult result = client.PutObject(ossConfig.BucketName, fullName, fs, objectMetaData);
                 status = "S";
                 return result.ToString();
             }

@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="PrintTemplatesServiceHandler.ashx.cs" Class="jsViewdemo.PrintTemplatesService" %>

@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="PrintTemplatesUpgrade.ashx.cs" Class="jsViewdemo.PrintTemplatesUpgrade" %>
