@@ -8,7 +8,7 @@ namespace jsViewdemo.Tests
 {
     /// <summary>
     /// The program as its user starts it: start.sh, run once for the tests of the "host" collection.
-    /// Test templates and logs belong to company ids from 7000 on.
+    /// Test templates and logs belong to company ids 7000 to 7009.
     /// </summary>
     public class Host : IDisposable
     {
@@ -24,7 +24,7 @@ namespace jsViewdemo.Tests
         public void Dispose()
         {
             Run("start.sh stop");
-            Clear("7");
+            Clear("700");
         }
 
         public static string Get(string url)

@@ -60,14 +60,15 @@ namespace jsViewdemo.Tests
         }
 
         [Fact]
-        public void OssBucketIsCreatedOnceAndThenFound()
+        public void BucketIsCreatedOnceAndThenFoundOnOssAndObs()
         {
-            BucketPerform buckets = new BucketPerform();
+            BucketPerform oss = new BucketPerform();
+            BucketOperations obs = new BucketOperations();
 
-            Assert.False(buckets.DoesBucketExist("templates"));
-            Assert.True(buckets.CreateBucket("templates"));
-            Assert.True(buckets.DoesBucketExist("templates"));
-            Assert.False(buckets.CreateBucket("templates"));
+            Assert.Equal(new[] { false, false }, new[] { oss.DoesBucketExist("templates"), obs.DoesBucketExist("templates") });
+            Assert.Equal(new[] { true, true }, new[] { oss.CreateBucket("templates"), obs.CreateBucket("templates") });
+            Assert.Equal(new[] { true, true }, new[] { oss.DoesBucketExist("templates"), obs.DoesBucketExist("templates") });
+            Assert.Equal(new[] { false, false }, new[] { oss.CreateBucket("templates"), obs.CreateBucket("templates") });
         }
 
         [Fact]
@@ -131,17 +132,6 @@ namespace jsViewdemo.Tests
             Assert.Equal("B", File.ReadAllText(download));
             Assert.StartsWith(new Uri(Path.Combine(Store("endpointActiveReports"), "reports", "b.rdlx")).AbsoluteUri + "?", objects.GetObjectUrl("reports", "b.rdlx"));
             Assert.InRange(Expires(objects.GetObjectUrl("reports", "b.rdlx", 1)) - UnixTime(DateTime.Now.AddYears(1)), -60, 0);
-        }
-
-        [Fact]
-        public void ObsBucketIsCreatedOnceAndThenFound()
-        {
-            BucketOperations buckets = new BucketOperations();
-
-            Assert.False(buckets.DoesBucketExist("templates"));
-            Assert.True(buckets.CreateBucket("templates"));
-            Assert.True(buckets.DoesBucketExist("templates"));
-            Assert.False(buckets.CreateBucket("templates"));
         }
 
         [Fact]

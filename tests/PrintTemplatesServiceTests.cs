@@ -35,6 +35,12 @@ namespace jsViewdemo.Tests
         }
 
         [Fact]
+        public void PageRendersItsForm()
+        {
+            Assert.Contains("<form method=\"post\" action=\"json.aspx\" id=\"form1\">", Host.Get(Host.Url + "json.aspx"));
+        }
+
+        [Fact]
         public void UploadedTemplateDownloadsAsTheSameAttachment()
         {
             byte[] bytes = { 0x3c, 0x52, 0x3e, 0x00, 0xff, 0x0a };
