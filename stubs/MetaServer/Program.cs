@@ -13,6 +13,9 @@ using Newtonsoft.Json.Linq;
 
 namespace MetaServer
 {
+    /// <summary>
+    /// Answers one request at a time.
+    /// </summary>
     public static class Program
     {
         private static readonly HashSet<string> tokens = new HashSet<string>();
@@ -52,13 +55,11 @@ namespace MetaServer
                 if ((string)app["appId"] != appId || (string)app["appSecret"] != appSecret)
                     return new { code = "401", message = "Unknown appId or appSecret" };
                 string token = Guid.NewGuid().ToString("N");
-                lock (tokens)
-                    tokens.Add(token);
+                tokens.Add(token);
                 return new { code = "0", data = new { companyId = (int)data["companyId"], appId, accessToken = token } };
             }
-            lock (tokens)
-                if (!tokens.Contains(request.Headers["accessToken"] ?? ""))
-                    return new { code = "401", message = "Invalid accessToken" };
+            if (!tokens.Contains(request.Headers["accessToken"] ?? ""))
+                return new { code = "401", message = "Invalid accessToken" };
             string moduleCode = request.QueryString["moduleCode"];
             if (!(data["modules"][moduleCode ?? ""] is JArray structs))
                 return new { code = "404", message = "Unknown module: " + moduleCode };

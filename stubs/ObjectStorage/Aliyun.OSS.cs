@@ -8,8 +8,7 @@ namespace Aliyun.OSS
 {
     public enum SignHttpMethod
     {
-        Get,
-        Put
+        Get
     }
 
     public class ObjectMetadata
