@@ -11,6 +11,7 @@ namespace jsViewdemo
     public class PrintTemplatesService : IHttpHandler
     {
         public String resourcesPath = ConfigurationManager.AppSettings["resources"].ToString();
+        private static readonly object lockHelper = new object();
 
         public void ProcessRequest(HttpContext context)
         {
@@ -18,7 +19,6 @@ namespace jsViewdemo
             context.Server.ScriptTimeout = 600000;
             string Action = context.Request["action"].ToString();
 
-            object lockHelper = new object();
             switch (Action)
             {
                 case "CompareFile":
@@ -119,6 +119,7 @@ namespace jsViewdemo
                 WriteLog.WriteServiceLogs("DeleteFile", ex.Message);
                 result = -1;
             }
+            context.Response.Write(result);
             return result;
         }
 
@@ -146,6 +147,7 @@ namespace jsViewdemo
                 WriteLog.WriteServiceLogs("UploadFile", ex.Message);
                 result = -1;
             }
+            context.Response.Write(result);
             return result;
         }
 
@@ -189,9 +191,14 @@ namespace jsViewdemo
                 #endregion
 
             }
+            catch (System.Threading.ThreadAbortException)
+            {
+                //Response.End() 结束请求
+            }
             catch (Exception ex)
             {
                 WriteLog.WriteServiceLogs("DownLoadFile", ex.Message);
+                context.Response.StatusCode = ex is FileNotFoundException ? 404 : 500;
             }
         }
        

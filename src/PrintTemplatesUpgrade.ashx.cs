@@ -205,8 +205,11 @@ namespace jsViewdemo
                     //清空数据集
                     mRPX.Report.DataSources.Clear();
                     mRPX.Report.DataSets.Clear();
-                    mRPX.Save(finew);
-                    mRPX = new PageReport(finew);
+                    //清空后的模板先存入临时文件,数据集全部设置成功后才写回模板
+                    FileInfo fiCleared = new FileInfo(Path.GetTempFileName());
+                    mRPX.Save(fiCleared);
+                    mRPX = new PageReport(fiCleared);
+                    fiCleared.Delete();
                     #region 设置数据集
                     foreach (var mould in newDataSetsList)
                     {

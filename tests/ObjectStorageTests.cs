@@ -130,6 +130,7 @@ namespace jsViewdemo.Tests
             Assert.Equal("Content-Type: text/xml", Metadata("endpointActiveReports", "reports", "a.rdlx")[0]);
             Assert.Equal("Content-Type: application/xml", Metadata("endpointActiveReports", "reports", "b.rdlx")[0]);
             Assert.Equal("B", File.ReadAllText(download));
+            Assert.Throws<FileNotFoundException>(() => objects.GetObject("reports", "missing.rdlx", download));
             Assert.StartsWith(new Uri(Path.Combine(Store("endpointActiveReports"), "reports", "b.rdlx")).AbsoluteUri + "?", objects.GetObjectUrl("reports", "b.rdlx"));
             Assert.InRange(Expires(objects.GetObjectUrl("reports", "b.rdlx", 1)) - UnixTime(DateTime.Now.AddYears(1)), -60, 0);
         }

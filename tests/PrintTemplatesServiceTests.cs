@@ -15,13 +15,16 @@ namespace jsViewdemo.Tests
             Host.Clear("7000");
         }
 
-        private static void Upload(string fileName, byte[] bytes)
+        private static string Upload(string fileName, byte[] bytes)
         {
             string path = Path.GetTempFileName();
             File.WriteAllBytes(path, bytes);
             using (WebClient client = new WebClient())
-                client.UploadFile(Service + "UploadFile&fileName=" + fileName, path);
-            File.Delete(path);
+            {
+                byte[] answer = client.UploadFile(Service + "UploadFile&fileName=" + fileName, path);
+                File.Delete(path);
+                return System.Text.Encoding.UTF8.GetString(answer);
+            }
         }
 
         private static string Compare(string fileName, DateTime clientTime)
@@ -44,7 +47,8 @@ namespace jsViewdemo.Tests
         public void UploadedTemplateDownloadsAsTheSameAttachment()
         {
             byte[] bytes = { 0x3c, 0x52, 0x3e, 0x00, 0xff, 0x0a };
-            Upload("T_7000_SC001.rdlx", bytes);
+            Assert.Equal("1", Upload("T_7000_SC001.rdlx", bytes));
+            Assert.Equal("-1", Host.Get(Service + "UploadFile&fileName=T_7000_SC005.rdlx"));
 
             using (WebClient client = new WebClient())
             {
@@ -54,14 +58,16 @@ namespace jsViewdemo.Tests
         }
 
         [Fact]
-        public void DeletedTemplateComparesAsMissing()
+        public void DeletedTemplateComparesAsMissingAndIsNotFound()
         {
             Upload("T_7000_SC002.rdlx", new byte[] { 1 });
             Assert.Equal("0", Compare("T_7000_SC002.rdlx", DateTime.Now));
 
-            Host.Get(Service + "DeleteFile&fileName=T_7000_SC002.rdlx");
+            Assert.Equal("1", Host.Get(Service + "DeleteFile&fileName=T_7000_SC002.rdlx"));
 
             Assert.Equal("-2", Compare("T_7000_SC002.rdlx", DateTime.Now));
+            WebException missing = Assert.Throws<WebException>(() => Host.Get(Service + "DownLoadFile&fileName=T_7000_SC002.rdlx"));
+            Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)missing.Response).StatusCode);
         }
 
         [Fact]

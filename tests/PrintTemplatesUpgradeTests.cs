@@ -87,6 +87,19 @@ namespace jsViewdemo.Tests
         }
 
         [Fact]
+        public void UpgradeSingleThatFailsLeavesANewTemplateAsItWas()
+        {
+            Host.Clear("7005");
+            string path = Path.Combine(Host.Templates, "T_7005_NewSC001.rdlx");
+            Template(path, "销售合同主档_1", "销售合同附件_3");
+            string before = File.ReadAllText(path);
+
+            Host.Get(Upgrade + "UpgradeSingle&cid=7005&fileName=T_7005_NewSC001.rdlx");
+
+            Assert.Equal(before, File.ReadAllText(path));
+        }
+
+        [Fact]
         public void UpgradeFailsForAModuleTheServerDoesNotKnow()
         {
             Host.Clear("7003");

@@ -171,8 +171,7 @@ namespace jsViewdemo.OssUtility
         }
 
         /// <summary>
-        /// Unlike the ActiveReports variant, errors propagate to the caller; FileMode.Create
-        /// overwrites any existing file.
+        /// Errors propagate to the caller; FileMode.Create overwrites any existing file.
         /// </summary>
         public void GetObject(string bucketName, string key, string fileToDownload)
         {
@@ -182,13 +181,15 @@ namespace jsViewdemo.OssUtility
             using (Stream stream = ossObject.Content)
             {
                 byte[] buf = new byte[1024];
-                var fst = System.IO.File.Open(fileToDownload, FileMode.Create);
-                int length = 0;
-                while ((length = stream.Read(buf, 0, 1024)) != 0)
+                using (var fst = System.IO.File.Open(fileToDownload, FileMode.Create))
                 {
-                    fst.Write(buf, 0, length);
+                    int length = 0;
+                    while ((length = stream.Read(buf, 0, 1024)) != 0)
+                    {
+                        fst.Write(buf, 0, length);
+                    }
+                    fst.Close();
                 }
-                fst.Close();
             }
         }
     }

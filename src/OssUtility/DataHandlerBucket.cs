@@ -122,20 +122,21 @@ namespace jsViewdemo.OssUtility
                 {
                     byte[] buf = new byte[1024];
                     // FileMode.Create truncates an existing file of the same name; if a read
-                    // fails, the partial file stays behind because the file handle is not
-                    // disposed.
-                    var fst = System.IO.File.Open(fileToDownload, FileMode.Create);
-                    int length = 0;
-                    while ((length = stream.Read(buf, 0, 1024)) != 0)
+                    // fails, the partial file stays behind, closed.
+                    using (var fst = System.IO.File.Open(fileToDownload, FileMode.Create))
                     {
-                        fst.Write(buf, 0, length);
+                        int length = 0;
+                        while ((length = stream.Read(buf, 0, 1024)) != 0)
+                        {
+                            fst.Write(buf, 0, length);
+                        }
+                        fst.Close();
                     }
-                    fst.Close();
                 }
             }
             catch (Exception ex)
             {
-
+                throw;
             }
         }
     }
