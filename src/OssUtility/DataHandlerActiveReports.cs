@@ -1,6 +1,0 @@
-using System.Web;
-using System.Web.Hosting;
-
-namespace jsViewdemo.OssUtility
-{
-}
