@@ -35,7 +35,7 @@ namespace jsViewdemo.ObsUtility
         /// BucketName is overwritten on each call, so an instance should not be shared across
         /// concurrent requests.
         /// </summary>
-        private ObsConfig ossConfig = new ObsConfig();
+        private ObsConfig obsConfig = new ObsConfig();
         /// <summary>
         /// 创建存储空间
         /// </summary>
@@ -45,7 +45,7 @@ namespace jsViewdemo.ObsUtility
         {
             try
             {
-                ObsClient client = new ObsClient(ossConfig.AccessKeyId, ossConfig.SecretAccessKey, ossConfig.Endpoint);
+                ObsClient client = new ObsClient(obsConfig.AccessKeyId, obsConfig.SecretAccessKey, obsConfig.Endpoint);
 
 
                 var request = new OBS.Model.CreateBucketRequest()
@@ -71,7 +71,7 @@ namespace jsViewdemo.ObsUtility
         {
             try
             {
-                ObsClient client = new ObsClient(ossConfig.AccessKeyId, ossConfig.SecretAccessKey, ossConfig.Endpoint);
+                ObsClient client = new ObsClient(obsConfig.AccessKeyId, obsConfig.SecretAccessKey, obsConfig.Endpoint);
 
                 var request = new OBS.Model.HeadBucketRequest()
                 {

@@ -7,7 +7,7 @@ namespace jsViewdemo.ObsUtility
 {
     public class ObjectOperations
     {
-        private ObsConfig ossConfig = new ObsConfig();
+        private ObsConfig obsConfig = new ObsConfig();
         /// <summary>
         /// 上传文件
         /// </summary>
@@ -23,8 +23,8 @@ namespace jsViewdemo.ObsUtility
                 // Status starts empty and becomes "S" only after PutObject returns; any exception
                 // sets "E" and returns the message instead of a URL.
                 status = "";
-                ossConfig.BucketName = bucketName;
-                ObsClient client = new ObsClient(ossConfig.AccessKeyId, ossConfig.SecretAccessKey, ossConfig.Endpoint);
+                obsConfig.BucketName = bucketName;
+                ObsClient client = new ObsClient(obsConfig.AccessKeyId, obsConfig.SecretAccessKey, obsConfig.Endpoint);
                 var request = new OBS.Model.PutObjectRequest()
                 {
                     BucketName = bucketName,
@@ -55,8 +55,8 @@ namespace jsViewdemo.ObsUtility
             try
             {
                 status = "";
-                ossConfig.BucketName = bucketName;
-                ObsClient client = new ObsClient(ossConfig.AccessKeyId, ossConfig.SecretAccessKey, ossConfig.Endpoint);
+                obsConfig.BucketName = bucketName;
+                ObsClient client = new ObsClient(obsConfig.AccessKeyId, obsConfig.SecretAccessKey, obsConfig.Endpoint);
                 var request = new OBS.Model.PutObjectRequest()
                 {
                     BucketName = bucketName,
