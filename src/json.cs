@@ -38,8 +38,8 @@ namespace jsViewdemo
     }
 
     /// <summary>
-    /// Web Forms page whose load handler does nothing; the DTOs above it are plain property bags
-    /// with lowercase names, presumably matched to JSON field names.
+    /// Web Forms page whose load handler does nothing; the classes above it are plain property
+    /// bags whose property names match the JSON fields they stand for.
     /// </summary>
     public class test : System.Web.UI.Page
     {
