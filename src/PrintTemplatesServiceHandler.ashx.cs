@@ -157,7 +157,6 @@ namespace jsViewdemo
         /// <param name="context"></param>
         public void DownLoadFile(HttpContext context)
         {
-            byte[] fileBuffer = null;
             string destFilePath = string.Empty;
             try
             {

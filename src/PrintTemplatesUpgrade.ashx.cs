@@ -34,7 +34,6 @@ namespace jsViewdemo
         {
             context.Response.ContentType = "text/plain";
             string acton = context.Request["action"].ToString();
-            object obj = new object();
             switch (acton)
             {
                 case "UpgradeAll"://模板全部升级
@@ -158,8 +157,7 @@ namespace jsViewdemo
         {
             string filepath = AppDomain.CurrentDomain.BaseDirectory;
             filepath = Path.Combine(filepath, "Logs\\" + cid + "\\Upgrade\\");
-            string path = filepath;
-            string fileName = path + "/uplog.txt";
+            string fileName = filepath + "/uplog.txt";
             string content = System.IO.File.ReadAllText(fileName,Encoding.UTF8);
             return JsonConvert.DeserializeObject<List<UpgardReslt>>(content);
         }
@@ -624,9 +622,8 @@ namespace jsViewdemo
             HttpWebResponse HttpWResp = null;
             try
             {
-                string serviceAddress = url;
                 ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(RemoteCertificateValidate);
-                request = (HttpWebRequest)WebRequest.Create(serviceAddress);
+                request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "GET";
                 request.ContentType = "text/html;charset=UTF-8";
                 request.Headers.Add("companyId", cid.ToString());

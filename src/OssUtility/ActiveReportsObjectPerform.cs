@@ -32,7 +32,7 @@ namespace jsViewdemo.OssUtility
 
                 using (var stream = new MemoryStream())
                 {
-                    Aliyun.OSS.PutObjectResult result = (client.PutObject(bucketName, key, stream));
+                    Aliyun.OSS.PutObjectResult result = client.PutObject(bucketName, key, stream);
                     return true;
                 }
             }
