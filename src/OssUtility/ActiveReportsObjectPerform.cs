@@ -113,30 +113,22 @@ namespace jsViewdemo.OssUtility
 
         public void GetObject(string bucketName, string key, string fileToDownload)
         {
-            try
+            Aliyun.OSS.OssClient client = new Aliyun.OSS.OssClient(ossConfig.Endpoint, ossConfig.AccessId, ossConfig.AccessKey);
+            ossConfig.BucketName = bucketName;
+            Aliyun.OSS.OssObject ossObject = client.GetObject(ossConfig.BucketName, key);
+            using (Stream stream = ossObject.Content)
             {
-                Aliyun.OSS.OssClient client = new Aliyun.OSS.OssClient(ossConfig.Endpoint, ossConfig.AccessId, ossConfig.AccessKey);
-                ossConfig.BucketName = bucketName;
-                Aliyun.OSS.OssObject ossObject = client.GetObject(ossConfig.BucketName, key);
-                using (Stream stream = ossObject.Content)
+                byte[] buf = new byte[1024];
+                // FileMode.Create truncates an existing file of the same name; if a read
+                // fails, the partial file stays behind, closed.
+                using (var fst = System.IO.File.Open(fileToDownload, FileMode.Create))
                 {
-                    byte[] buf = new byte[1024];
-                    // FileMode.Create truncates an existing file of the same name; if a read
-                    // fails, the partial file stays behind, closed.
-                    using (var fst = System.IO.File.Open(fileToDownload, FileMode.Create))
+                    int length = 0;
+                    while ((length = stream.Read(buf, 0, 1024)) != 0)
                     {
-                        int length = 0;
-                        while ((length = stream.Read(buf, 0, 1024)) != 0)
-                        {
-                            fst.Write(buf, 0, length);
-                        }
-                        fst.Close();
+                        fst.Write(buf, 0, length);
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                throw;
             }
         }
     }

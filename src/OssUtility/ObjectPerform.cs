@@ -188,7 +188,6 @@ namespace jsViewdemo.OssUtility
                     {
                         fst.Write(buf, 0, length);
                     }
-                    fst.Close();
                 }
             }
         }
